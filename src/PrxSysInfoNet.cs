@@ -160,10 +160,7 @@ namespace Proxy.Utility.PrxSysInfoNetLib
                                 {
                                     X509Store store = new X509Store(binding.CertificateStoreName, StoreLocation.LocalMachine);
                                     store.Open(OpenFlags.ReadOnly);
-                                    // validOnly is true, so a certificate that is present but
-                                    // fails validation is not returned and is reported as not
-                                    // found.
-                                    X509Certificate2Collection certificates = store.Certificates.Find(X509FindType.FindByThumbprint, Thumbprint.ToString(), true);
+                                    X509Certificate2Collection certificates = store.Certificates.Find(X509FindType.FindByThumbprint, Thumbprint.ToString(), false);
                                     if (certificates.Count > 0)
                                     {
                                         ReportFile.OutputString("Certificate", certificates[0].SubjectName.Name, 2 * Indent_);
