@@ -528,7 +528,7 @@ namespace Proxy.Utility.PrxSysInfoNetLib
             ReportFile.OutputSectionHeading("Connection Information", "", 0);
             ReportFile.OutputString("Server", SQLInstance, Indent_);
             ReportFile.OutputString("Database", SQLDatabase, Indent_);
-            ReportFile.OutputString("Authentication", (0 < SQLAuthenticationType) ? "SQL" : "Integrated", Indent_);
+            ReportFile.OutputString("Authentication", (0 != SQLAuthenticationType) ? "SQL" : "Integrated", Indent_);
             ReportFile.OutputString("Username", Username, Indent_);
             // The password is never written; only whether one was given. A null Password throws
             // here.
@@ -536,8 +536,7 @@ namespace Proxy.Utility.PrxSysInfoNetLib
 
             SqlConnection sqlConnection = new SqlConnection();
 
-            // Any non-zero type means SQL authentication, matching the "SQL" label above, which
-            // tests only positive values.
+            // Any non-zero type means SQL authentication, matching the "SQL" label above.
             if (0 != SQLAuthenticationType)
             {
                 // Username and password stay out of the connection string; they are supplied
