@@ -571,109 +571,113 @@ namespace Proxy.Utility.PrxSysInfoNetLib
                 return;
             }
 
-            ReportFile.OutputSectionHeading("SQL @@VERSION", "", 0);
-            ProxyNameValuePairCollection settingCollection = new ProxyNameValuePairCollection();
-            // Reuses the name/value reader by aliasing the server version as a single
-            // ConfigKey/ConfigValue row.
-            ReadSetting(new SqlCommand("select N'Version' ConfigKey, @@version ConfigValue")
+            try
             {
-                Connection = sqlConnection,
-                CommandType = System.Data.CommandType.Text
-            }, "ConfigKey", "ConfigValue", ref settingCollection);
-            foreach (var pair in settingCollection)
-            {
-                ReportFile.OutputString(pair.Name, pair.Value, Indent_);
-            }
-
-            ReportFile.OutputSectionHeading("PrxComponent", "", 0);
-            ProxyRowCollection multiSettingCollection = new ProxyRowCollection();
-            ReadMultiSetting(new SqlCommand("Select * from PrxComponent")
-            {
-                Connection = sqlConnection,
-                CommandType = System.Data.CommandType.Text
-            }, new string[] { "ComponentId", "ComponentType", "ServerName", "RunAs", "ComponentVersion", "InstallDate", "InstalledBy" }, ref multiSettingCollection);
-            foreach (var row in multiSettingCollection)
-            {
-                ReportFile.OutputString("Row", "", Indent_);
-                foreach (var pair in row.Properties)
+                ReportFile.OutputSectionHeading("SQL @@VERSION", "", 0);
+                ProxyNameValuePairCollection settingCollection = new ProxyNameValuePairCollection();
+                // Reuses the name/value reader by aliasing the server version as a single
+                // ConfigKey/ConfigValue row.
+                ReadSetting(new SqlCommand("select N'Version' ConfigKey, @@version ConfigValue")
                 {
-                    ReportFile.OutputString(pair.Name, pair.Value, 2 * Indent_);
-                }
-            }
-
-            ReportFile.OutputSectionHeading("PrxGateway", "", 0);
-            multiSettingCollection = new ProxyRowCollection();
-            ReadMultiSetting(new SqlCommand("Select * from PrxGateway")
-            {
-                Connection = sqlConnection,
-                CommandType = System.Data.CommandType.Text
-            }, new string[] { "GatewayId" }, ref multiSettingCollection);
-            foreach (var row in multiSettingCollection)
-            {
-                foreach (var pair in row.Properties)
+                    Connection = sqlConnection,
+                    CommandType = System.Data.CommandType.Text
+                }, "ConfigKey", "ConfigValue", ref settingCollection);
+                foreach (var pair in settingCollection)
                 {
                     ReportFile.OutputString(pair.Name, pair.Value, Indent_);
                 }
-            }
 
-            ReportFile.OutputSectionHeading("PrxConfiguration", "", 0);
-            settingCollection = new ProxyNameValuePairCollection();
-            ReadSetting(new SqlCommand("Select * from PrxConfiguration")
-            {
-                Connection = sqlConnection,
-                CommandType = System.Data.CommandType.Text
-            }, "ConfigKey", "ConfigValue", ref settingCollection);
-            foreach (var pair in settingCollection)
-            {
-                ReportFile.OutputString(pair.Name, pair.Value, Indent_);
-            }
-
-            ReportFile.OutputSectionHeading("PrxPIMSetting", "", 0);
-            settingCollection = new ProxyNameValuePairCollection();
-            // Restricted to a fixed list of setting names so only these settings appear in the
-            // report.
-            ReadSetting(new SqlCommand("Select * from PrxPIMSetting where SettingName in ('IdentityManagerRoot', 'WebConsoleRootInternal', 'WebConsoleRootExternal', 'ExternalLoginAllowed', 'RequireLDAPS', 'UseAzureAD', 'AzureADDomain', 'AllowMasterSSO', 'UseLocalDomain', 'PreferUPNname')")
-            {
-                Connection = sqlConnection,
-                CommandType = System.Data.CommandType.Text
-            }, "SettingName", "SettingValue", ref settingCollection);
-            foreach (var pair in settingCollection)
-            {
-                ReportFile.OutputString(pair.Name, pair.Value, Indent_);
-            }
-
-            ReportFile.OutputSectionHeading("PrxGatewaySetting", "", 0);
-            settingCollection = new ProxyNameValuePairCollection();
-            ReadSetting(new SqlCommand("Select * from PrxGatewaySetting")
-            {
-                Connection = sqlConnection,
-                CommandType = System.Data.CommandType.Text
-            }, "SettingName", "SettingValue", ref settingCollection);
-            foreach (var pair in settingCollection)
-            {
-                ReportFile.OutputString(pair.Name, pair.Value, Indent_);
-            }
-
-            ReportFile.OutputSectionHeading("PrxGatewayProtStatus", "", 0);
-            multiSettingCollection = new ProxyRowCollection();
-            ReadMultiSetting(new SqlCommand("Select * from PrxGatewayProtStatus")
-            {
-                Connection = sqlConnection,
-                CommandType = System.Data.CommandType.Text
-            }, new string[] { "ProtocolName", "ActualPort", "StartupPort", "PrimaryAddress", "FullAddress", "ListenerAddressBindings", "ProtocolStatus" }, ref multiSettingCollection);
-            foreach (var row in multiSettingCollection)
-            {
-                ReportFile.OutputString("Row", "", Indent_);
-                foreach (var pair in row.Properties)
+                ReportFile.OutputSectionHeading("PrxComponent", "", 0);
+                ProxyRowCollection multiSettingCollection = new ProxyRowCollection();
+                ReadMultiSetting(new SqlCommand("Select * from PrxComponent")
                 {
-                    ReportFile.OutputString(pair.Name, pair.Value, 2 * Indent_);
+                    Connection = sqlConnection,
+                    CommandType = System.Data.CommandType.Text
+                }, new string[] { "ComponentId", "ComponentType", "ServerName", "RunAs", "ComponentVersion", "InstallDate", "InstalledBy" }, ref multiSettingCollection);
+                foreach (var row in multiSettingCollection)
+                {
+                    ReportFile.OutputString("Row", "", Indent_);
+                    foreach (var pair in row.Properties)
+                    {
+                        ReportFile.OutputString(pair.Name, pair.Value, 2 * Indent_);
+                    }
+                }
+
+                ReportFile.OutputSectionHeading("PrxGateway", "", 0);
+                multiSettingCollection = new ProxyRowCollection();
+                ReadMultiSetting(new SqlCommand("Select * from PrxGateway")
+                {
+                    Connection = sqlConnection,
+                    CommandType = System.Data.CommandType.Text
+                }, new string[] { "GatewayId" }, ref multiSettingCollection);
+                foreach (var row in multiSettingCollection)
+                {
+                    foreach (var pair in row.Properties)
+                    {
+                        ReportFile.OutputString(pair.Name, pair.Value, Indent_);
+                    }
+                }
+
+                ReportFile.OutputSectionHeading("PrxConfiguration", "", 0);
+                settingCollection = new ProxyNameValuePairCollection();
+                ReadSetting(new SqlCommand("Select * from PrxConfiguration")
+                {
+                    Connection = sqlConnection,
+                    CommandType = System.Data.CommandType.Text
+                }, "ConfigKey", "ConfigValue", ref settingCollection);
+                foreach (var pair in settingCollection)
+                {
+                    ReportFile.OutputString(pair.Name, pair.Value, Indent_);
+                }
+
+                ReportFile.OutputSectionHeading("PrxPIMSetting", "", 0);
+                settingCollection = new ProxyNameValuePairCollection();
+                // Restricted to a fixed list of setting names so only these settings appear in the
+                // report.
+                ReadSetting(new SqlCommand("Select * from PrxPIMSetting where SettingName in ('IdentityManagerRoot', 'WebConsoleRootInternal', 'WebConsoleRootExternal', 'ExternalLoginAllowed', 'RequireLDAPS', 'UseAzureAD', 'AzureADDomain', 'AllowMasterSSO', 'UseLocalDomain', 'PreferUPNname')")
+                {
+                    Connection = sqlConnection,
+                    CommandType = System.Data.CommandType.Text
+                }, "SettingName", "SettingValue", ref settingCollection);
+                foreach (var pair in settingCollection)
+                {
+                    ReportFile.OutputString(pair.Name, pair.Value, Indent_);
+                }
+
+                ReportFile.OutputSectionHeading("PrxGatewaySetting", "", 0);
+                settingCollection = new ProxyNameValuePairCollection();
+                ReadSetting(new SqlCommand("Select * from PrxGatewaySetting")
+                {
+                    Connection = sqlConnection,
+                    CommandType = System.Data.CommandType.Text
+                }, "SettingName", "SettingValue", ref settingCollection);
+                foreach (var pair in settingCollection)
+                {
+                    ReportFile.OutputString(pair.Name, pair.Value, Indent_);
+                }
+
+                ReportFile.OutputSectionHeading("PrxGatewayProtStatus", "", 0);
+                multiSettingCollection = new ProxyRowCollection();
+                ReadMultiSetting(new SqlCommand("Select * from PrxGatewayProtStatus")
+                {
+                    Connection = sqlConnection,
+                    CommandType = System.Data.CommandType.Text
+                }, new string[] { "ProtocolName", "ActualPort", "StartupPort", "PrimaryAddress", "FullAddress", "ListenerAddressBindings", "ProtocolStatus" }, ref multiSettingCollection);
+                foreach (var row in multiSettingCollection)
+                {
+                    ReportFile.OutputString("Row", "", Indent_);
+                    foreach (var pair in row.Properties)
+                    {
+                        ReportFile.OutputString(pair.Name, pair.Value, 2 * Indent_);
+                    }
                 }
             }
-
-            // Not reached if any query throws, since the queries after Open are not in a try
-            // block.
-            sqlConnection.Close();
-            sqlConnection.Dispose();
+            finally
+            {
+                // Released even when a query throws; the exception still reaches the caller.
+                sqlConnection.Close();
+                sqlConnection.Dispose();
+            }
         }
 
     }
