@@ -84,157 +84,159 @@ namespace Proxy.Utility.PrxSysInfoNetLib
             // Reads the local web server configuration; constructing this requires the web server
             // management components and sufficient rights, and a failure here is not caught inside
             // this method.
-            ServerManager mgr = new ServerManager();
-            ApplicationPoolCollection pools = mgr.ApplicationPools;
-
-            ReportFile.OutputMinorHeading("Application Pools");
-            try
+            using (ServerManager mgr = new ServerManager())
             {
-                foreach (ApplicationPool pool in mgr.ApplicationPools)
+                ApplicationPoolCollection pools = mgr.ApplicationPools;
+
+                ReportFile.OutputMinorHeading("Application Pools");
+                try
                 {
-                    ReportFile.OutputSectionHeading("Application Pool", "", 0);
-
-                    ReportFile.OutputString("Name", pool.Name, Indent_);
-                    ReportFile.OutputString("ManagedPipelineMode", pool.ManagedPipelineMode.ToString(), Indent_);
-                    ReportFile.OutputString("ManagedRuntimeVersion", pool.ManagedRuntimeVersion, Indent_);
-                    ReportFile.OutputBoolean("Enable32BitAppOnWin64", pool.Enable32BitAppOnWin64, Indent_);
-                    ReportFile.OutputString("IdentityType", pool.ProcessModel.IdentityType.ToString(), Indent_);
-                    ReportFile.OutputString("Username", pool.ProcessModel.UserName, Indent_);
-                    ReportFile.OutputBoolean("AutoStart", pool.AutoStart, Indent_);
-
-
-                    try
+                    foreach (ApplicationPool pool in mgr.ApplicationPools)
                     {
-                        // Reading State queries the running server and can throw even when
-                        // configuration reads succeed, so it is isolated so the remaining pool
-                        // fields are still reported.
-                        ReportFile.OutputString("State", pool.State.ToString(), Indent_);
-                    }
-                    catch (System.Exception ex)
-                    {
-                        ReportFile.OutputString("State", String.Format("Exception occurred: {0}", ex.Message), Indent_);
-                    }
+                        ReportFile.OutputSectionHeading("Application Pool", "", 0);
 
-                    ReportFile.OutputString("IdleTimeout", pool.ProcessModel.IdleTimeout.ToString(), Indent_);
-                    // Truncated to whole minutes, so a restart interval of 90.5 minutes is shown
-                    // as 90; zero means periodic restart is off.
-                    ReportFile.OutputString("PeriodicRestart (Minutes)", ((int)(pool.Recycling.PeriodicRestart.Time.TotalMinutes)).ToString(), Indent_);
-                }
-            }
-            catch (System.Exception ex)
-            {
-                ReportFile.OutputString("ApplicationPools", String.Format("Exception occurred: {0}", ex.Message), Indent_);
-            }
+                        ReportFile.OutputString("Name", pool.Name, Indent_);
+                        ReportFile.OutputString("ManagedPipelineMode", pool.ManagedPipelineMode.ToString(), Indent_);
+                        ReportFile.OutputString("ManagedRuntimeVersion", pool.ManagedRuntimeVersion, Indent_);
+                        ReportFile.OutputBoolean("Enable32BitAppOnWin64", pool.Enable32BitAppOnWin64, Indent_);
+                        ReportFile.OutputString("IdentityType", pool.ProcessModel.IdentityType.ToString(), Indent_);
+                        ReportFile.OutputString("Username", pool.ProcessModel.UserName, Indent_);
+                        ReportFile.OutputBoolean("AutoStart", pool.AutoStart, Indent_);
 
 
-            ReportFile.OutputMinorHeading("Web Sites");
-            try
-            {
-                foreach (Site site in mgr.Sites)
-                {
-                    ReportFile.OutputSectionHeading("Web Site", "", 0);
-
-                    ReportFile.OutputString("Name", site.Name, Indent_);
-                    ReportFile.OutputString("Id", site.Id.ToString(), Indent_);
-                    foreach (Binding binding in site.Bindings)
-                    {
-                        ReportFile.OutputString("Binding", "", Indent_);
-                        ReportFile.OutputString("BindingInformation", binding.BindingInformation, 2 * Indent_);
-                        ReportFile.OutputString("Protocol", binding.Protocol, 2 * Indent_);
-                        // Case-insensitive match, so "HTTPS" bindings are also checked for a
-                        // certificate.
-                        if (0 == string.Compare(binding.Protocol, "https", true))
-                        {
-                            if (binding.CertificateHash != null)
-                            {
-                                // Builds the uppercase hex thumbprint from the raw hash bytes,
-                                // e.g. bytes 0x0A,0xFF give "0AFF", matching the format Find
-                                // expects.
-                                StringBuilder Thumbprint = new StringBuilder();
-                                for (int i = 0; i < binding.CertificateHash.Length; ++i)
-                                {
-                                    Thumbprint.AppendFormat("{0:X2}", binding.CertificateHash[i]);
-                                }
-
-                                try
-                                {
-                                    X509Store store = new X509Store(binding.CertificateStoreName, StoreLocation.LocalMachine);
-                                    store.Open(OpenFlags.ReadOnly);
-                                    X509Certificate2Collection certificates = store.Certificates.Find(X509FindType.FindByThumbprint, Thumbprint.ToString(), false);
-                                    if (certificates.Count > 0)
-                                    {
-                                        ReportFile.OutputString("Certificate", certificates[0].SubjectName.Name, 2 * Indent_);
-                                        DumpCertificate(ReportFile, certificates[0], 3 * Indent_, true);
-                                    }
-                                    else
-                                    {
-                                        // Routes the "no match" case into the same catch as a
-                                        // store open failure so both print the hash and the same
-                                        // error line.
-                                        throw new System.Exception();
-                                    }
-                                }
-                                catch (System.Exception)
-                                {
-                                    ReportFile.OutputString("Certificate Hash", Thumbprint.ToString(), 2 * Indent_);
-                                    ReportFile.OutputString("ERROR", String.Format("Unable to find certificate in store '{0}'", binding.CertificateStoreName), 3 * Indent_);
-                                }
-                            }
-                            else
-                            {
-                                ReportFile.OutputString("Certificate", "<< Not Selected >>", 2 * Indent_);
-                            }
-                        }
-                    }
-
-                    foreach (Microsoft.Web.Administration.Application app in site.Applications)
-                    {
-                        ReportFile.OutputString("Application", "", Indent_);
-
-                        ReportFile.OutputString("Path", app.Path, 2 * Indent_);
-                        ReportFile.OutputString("ApplicationPoolName", app.ApplicationPoolName, 2 * Indent_);
-                        ReportFile.OutputString("EnabledProtocol", app.EnabledProtocols, 2 * Indent_);
-                        // Indexing "/" assumes every application has a root virtual directory; if
-                        // it does not, the exception ends the whole Sites section.
-                        ReportFile.OutputString("PhysicalPath", app.VirtualDirectories["/"].PhysicalPath, 2 * Indent_);
-
-                        ReportFile.OutputString("Authentication", "", 2 * Indent_);
-
-                        Configuration hostConfig = mgr.GetApplicationHostConfiguration();
-                        Configuration appConfig = mgr.GetWebConfiguration(site.Name, app.Path);
-                        // Authentication sections are read at the applicationHost level for the
-                        // location path "SiteName/AppPath", since they are usually locked there
-                        // rather than set in web.config.
-                        ConfigurationSection authSection = hostConfig.GetSection("system.webServer/security/authentication/anonymousAuthentication", site.Name + app.Path);
-                        bool auth = (null != authSection) ? (bool)authSection["enabled"] : false;
-                        ReportFile.OutputBoolean("Anonymous Auth", auth, 3 * Indent_);
-
-                        authSection = null;
                         try
                         {
-                            // Reading web.config can throw for a missing or malformed file; that
-                            // case is reported as Forms Auth false instead of aborting the site
-                            // list.
-                            authSection = (null != appConfig) ? appConfig.GetSection("system.web/authentication") : null;
+                            // Reading State queries the running server and can throw even when
+                            // configuration reads succeed, so it is isolated so the remaining pool
+                            // fields are still reported.
+                            ReportFile.OutputString("State", pool.State.ToString(), Indent_);
                         }
-                        catch (System.Exception)
+                        catch (System.Exception ex)
                         {
+                            ReportFile.OutputString("State", String.Format("Exception occurred: {0}", ex.Message), Indent_);
                         }
 
-                        auth = (null != authSection) ? (AuthenticationMode)(authSection.GetAttributeValue("mode")) == AuthenticationMode.Forms : false;
-                        ReportFile.OutputBoolean("Forms Auth", auth, 3 * Indent_);
-                        authSection = hostConfig.GetSection("system.webServer/security/authentication/basicAuthentication", site.Name + app.Path);
-                        auth = (null != authSection) ? (bool)authSection["enabled"] : false;
-                        ReportFile.OutputBoolean("Basic Auth", auth, 3 * Indent_);
-                        authSection = hostConfig.GetSection("system.webServer/security/authentication/windowsAuthentication", site.Name + app.Path);
-                        auth = (null != authSection) ? (bool)authSection["enabled"] : false;
-                        ReportFile.OutputBoolean("Windows Auth", auth, 3 * Indent_);
+                        ReportFile.OutputString("IdleTimeout", pool.ProcessModel.IdleTimeout.ToString(), Indent_);
+                        // Truncated to whole minutes, so a restart interval of 90.5 minutes is shown
+                        // as 90; zero means periodic restart is off.
+                        ReportFile.OutputString("PeriodicRestart (Minutes)", ((int)(pool.Recycling.PeriodicRestart.Time.TotalMinutes)).ToString(), Indent_);
                     }
                 }
-            }
-            catch (System.Exception ex)
-            {
-                ReportFile.OutputString("Sites", String.Format("Exception occurred: {0}", ex.Message), Indent_);
+                catch (System.Exception ex)
+                {
+                    ReportFile.OutputString("ApplicationPools", String.Format("Exception occurred: {0}", ex.Message), Indent_);
+                }
+
+
+                ReportFile.OutputMinorHeading("Web Sites");
+                try
+                {
+                    foreach (Site site in mgr.Sites)
+                    {
+                        ReportFile.OutputSectionHeading("Web Site", "", 0);
+
+                        ReportFile.OutputString("Name", site.Name, Indent_);
+                        ReportFile.OutputString("Id", site.Id.ToString(), Indent_);
+                        foreach (Binding binding in site.Bindings)
+                        {
+                            ReportFile.OutputString("Binding", "", Indent_);
+                            ReportFile.OutputString("BindingInformation", binding.BindingInformation, 2 * Indent_);
+                            ReportFile.OutputString("Protocol", binding.Protocol, 2 * Indent_);
+                            // Case-insensitive match, so "HTTPS" bindings are also checked for a
+                            // certificate.
+                            if (0 == string.Compare(binding.Protocol, "https", true))
+                            {
+                                if (binding.CertificateHash != null)
+                                {
+                                    // Builds the uppercase hex thumbprint from the raw hash bytes,
+                                    // e.g. bytes 0x0A,0xFF give "0AFF", matching the format Find
+                                    // expects.
+                                    StringBuilder Thumbprint = new StringBuilder();
+                                    for (int i = 0; i < binding.CertificateHash.Length; ++i)
+                                    {
+                                        Thumbprint.AppendFormat("{0:X2}", binding.CertificateHash[i]);
+                                    }
+
+                                    try
+                                    {
+                                        X509Store store = new X509Store(binding.CertificateStoreName, StoreLocation.LocalMachine);
+                                        store.Open(OpenFlags.ReadOnly);
+                                        X509Certificate2Collection certificates = store.Certificates.Find(X509FindType.FindByThumbprint, Thumbprint.ToString(), false);
+                                        if (certificates.Count > 0)
+                                        {
+                                            ReportFile.OutputString("Certificate", certificates[0].SubjectName.Name, 2 * Indent_);
+                                            DumpCertificate(ReportFile, certificates[0], 3 * Indent_, true);
+                                        }
+                                        else
+                                        {
+                                            // Routes the "no match" case into the same catch as a
+                                            // store open failure so both print the hash and the same
+                                            // error line.
+                                            throw new System.Exception();
+                                        }
+                                    }
+                                    catch (System.Exception)
+                                    {
+                                        ReportFile.OutputString("Certificate Hash", Thumbprint.ToString(), 2 * Indent_);
+                                        ReportFile.OutputString("ERROR", String.Format("Unable to find certificate in store '{0}'", binding.CertificateStoreName), 3 * Indent_);
+                                    }
+                                }
+                                else
+                                {
+                                    ReportFile.OutputString("Certificate", "<< Not Selected >>", 2 * Indent_);
+                                }
+                            }
+                        }
+
+                        foreach (Microsoft.Web.Administration.Application app in site.Applications)
+                        {
+                            ReportFile.OutputString("Application", "", Indent_);
+
+                            ReportFile.OutputString("Path", app.Path, 2 * Indent_);
+                            ReportFile.OutputString("ApplicationPoolName", app.ApplicationPoolName, 2 * Indent_);
+                            ReportFile.OutputString("EnabledProtocol", app.EnabledProtocols, 2 * Indent_);
+                            // Indexing "/" assumes every application has a root virtual directory; if
+                            // it does not, the exception ends the whole Sites section.
+                            ReportFile.OutputString("PhysicalPath", app.VirtualDirectories["/"].PhysicalPath, 2 * Indent_);
+
+                            ReportFile.OutputString("Authentication", "", 2 * Indent_);
+
+                            Configuration hostConfig = mgr.GetApplicationHostConfiguration();
+                            Configuration appConfig = mgr.GetWebConfiguration(site.Name, app.Path);
+                            // Authentication sections are read at the applicationHost level for the
+                            // location path "SiteName/AppPath", since they are usually locked there
+                            // rather than set in web.config.
+                            ConfigurationSection authSection = hostConfig.GetSection("system.webServer/security/authentication/anonymousAuthentication", site.Name + app.Path);
+                            bool auth = (null != authSection) ? (bool)authSection["enabled"] : false;
+                            ReportFile.OutputBoolean("Anonymous Auth", auth, 3 * Indent_);
+
+                            authSection = null;
+                            try
+                            {
+                                // Reading web.config can throw for a missing or malformed file; that
+                                // case is reported as Forms Auth false instead of aborting the site
+                                // list.
+                                authSection = (null != appConfig) ? appConfig.GetSection("system.web/authentication") : null;
+                            }
+                            catch (System.Exception)
+                            {
+                            }
+
+                            auth = (null != authSection) ? (AuthenticationMode)(authSection.GetAttributeValue("mode")) == AuthenticationMode.Forms : false;
+                            ReportFile.OutputBoolean("Forms Auth", auth, 3 * Indent_);
+                            authSection = hostConfig.GetSection("system.webServer/security/authentication/basicAuthentication", site.Name + app.Path);
+                            auth = (null != authSection) ? (bool)authSection["enabled"] : false;
+                            ReportFile.OutputBoolean("Basic Auth", auth, 3 * Indent_);
+                            authSection = hostConfig.GetSection("system.webServer/security/authentication/windowsAuthentication", site.Name + app.Path);
+                            auth = (null != authSection) ? (bool)authSection["enabled"] : false;
+                            ReportFile.OutputBoolean("Windows Auth", auth, 3 * Indent_);
+                        }
+                    }
+                }
+                catch (System.Exception ex)
+                {
+                    ReportFile.OutputString("Sites", String.Format("Exception occurred: {0}", ex.Message), Indent_);
+                }
             }
         }
 

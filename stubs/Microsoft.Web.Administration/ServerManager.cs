@@ -17,7 +17,7 @@ namespace Microsoft.Web.Administration
 
     public enum ObjectState { Starting, Started, Stopping, Stopped, Unknown }
 
-    public class ServerManager
+    public class ServerManager : IDisposable
     {
         private readonly Configuration hostConfig;
 
@@ -43,6 +43,13 @@ namespace Microsoft.Web.Administration
         public Configuration GetApplicationHostConfiguration()
         {
             return hostConfig;
+        }
+
+        /// <summary>
+        /// Nothing to release: the configuration files are read into memory.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         /// <summary>
