@@ -91,7 +91,7 @@ namespace Proxy.Utility.PrxSysInfoNetLib
                 ReportFile.OutputMinorHeading("Application Pools");
                 try
                 {
-                    foreach (ApplicationPool pool in mgr.ApplicationPools)
+                    foreach (ApplicationPool pool in pools)
                     {
                         ReportFile.OutputSectionHeading("Application Pool", "", 0);
 
@@ -547,9 +547,7 @@ namespace Proxy.Utility.PrxSysInfoNetLib
                 sqlConnection.ConnectionString = GenerateConnectionString(SQLInstance, true, "", "", SQLDatabase);
 
                 SecureString securePassword = new SecureString();
-                String plainPassword = Password;
-
-                foreach (Char ch in plainPassword)
+                foreach (Char ch in Password)
                     securePassword.AppendChar(ch);
                 // SqlCredential requires a read-only SecureString.
                 securePassword.MakeReadOnly();
