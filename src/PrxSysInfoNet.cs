@@ -289,12 +289,12 @@ namespace Proxy.Utility.PrxSysInfoNetLib
             chain.ChainPolicy.UrlRetrievalTimeout = new TimeSpan(0, 0, 5);  // 5 seconds...
 
             bool valid = chain.Build(cert);
-            int num = chain.ChainElements.Count;
-            if (num > 0)
+            int chainLength = chain.ChainElements.Count;
+            if (chainLength > 0)
             {
                 // The last chain element is the root; for a self-signed certificate it is the
                 // certificate itself.
-                rootCertThumbprint = chain.ChainElements[num - 1].Certificate.Thumbprint;
+                rootCertThumbprint = chain.ChainElements[chainLength - 1].Certificate.Thumbprint;
             }
             else
             {
